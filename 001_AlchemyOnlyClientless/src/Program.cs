@@ -20,6 +20,8 @@ using Legacy_Clientless.Models;
 using Legacy_Clientless.Network;
 using AlchemyOnly_Clientless;
 
+await new ClientlessRuntimeWorker().RunAsync();
+
 /// <summary>
 /// Holds all runtime state for one worker process. Only one client exists at a time, and Stop
 /// clears it so that start can be sent again.
@@ -1249,9 +1251,9 @@ internal sealed class ClientlessRuntimeWorker
                 Emit("log", new { message = $"[AlchemyQueue] Goal {index + 1}/{goals.Count}: {DescribeAlchemyGoal(goal, item.DisplayName)}" });
                 if (goal.Mode == "plus")
                 {
-                    // The plus bot's attempt counter is not reset here, so its current value is
-                    // kept as this goal's baseline for the attempt limit.
-                    var startAttempts = alchemyBot.Attempts;
+                    // Start resets the plus bot's attempt counter to 0, so every goal counts its
+                    // attempt limit from 0.
+                    var startAttempts = 0;
                     // Values are clamped, not rejected. A missing TargetPlus becomes 1, anything
                     // above 30 becomes 30, and each stone threshold is kept between 0 and 30.
                     alchemyBot.Start(new AlchemyRunConfig
@@ -1309,8 +1311,8 @@ internal sealed class ClientlessRuntimeWorker
 
     /// <summary>
     /// Polls every 500 ms until the plus bot stops itself or the queue is cancelled. MaxAttempts
-    /// counts from the baseline: with a limit of 50 and a baseline of 120, the bot is stopped once
-    /// Attempts reaches 170. A null or non-positive limit means no limit.
+    /// counts from the baseline, which is 0 since Start resets the counter: with a limit of 50,
+    /// the bot is stopped once Attempts reaches 50. A null or non-positive limit means no limit.
     /// </summary>
     private async Task WaitForPlusGoalAsync(AlchemyQueueGoal goal, int startAttempts, CancellationToken ct)
     {

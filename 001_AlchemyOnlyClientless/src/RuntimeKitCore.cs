@@ -12,3 +12,8 @@ internal sealed record RuntimeNearbyEntity(uint UniqueId, uint RefObjId, string 
 /// Each item keeps its flat Slot alongside its Page and PageSlot placement.
 /// </summary>
 internal sealed record RuntimeInventoryItem(int Slot, int Page, int PageSlot, uint ItemId, string CodeName, string Name, string IconUrl, int Amount, RuntimeItemStats Stats);
+/// <summary>
+/// Everything the worker reports about the running session at one moment; Ready is false only in
+/// the first snapshot.
+/// </summary>
+internal sealed record RuntimeSnapshot(RuntimeCharacter Character, List<RuntimeInventoryItem> Inventory, List<RuntimeNearbyEntity> Nearby, bool Ready, RuntimeDropTestState? DropTest);

@@ -257,7 +257,7 @@ namespace Legacy_Clientless.Bot
         private void HandleItemSpawned(SpawnedEntity entity)
         {
             // Only item entities count; any other spawned entity is ignored.
-            if (entity.Type != EntityType.Item) return;
+            if (entity.Type != EntityType.Drop) return;
 
             uint refObjId = entity.RefObjId;
             string name = entity.Name ?? "Unknown";
