@@ -126,3 +126,60 @@ internal sealed class Worker : IDisposable
         _process.Dispose();
     }
 }
+
+/// <summary>
+/// A scripted peer for the client alone: the test writes the server's packets field by field.
+/// </summary>
+internal sealed class ScriptedServer : IDisposable
+{
+    private readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
+    private readonly Legacy_Clientless.Network.SecurityApi.Security _security;
+
+    public Legacy_Clientless.Network.SilkroadClient Client { get; }
+    public BlockingCollection<Legacy_Clientless.Network.SecurityApi.Packet> Received { get; } = new();
+
+    public ScriptedServer(GameReferenceManager? data = null)
+    {
+        _listener.Start();
+        Client = new() { GatewayPort = ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port, GameData = data };
+        Client.Start();
+        _security = new(_listener.AcceptTcpClient().GetStream());
+        _ = Task.Run(async () =>
+        {
+            while (await _security.ReceiveAsync(CancellationToken.None) is { } packet) Received.Add(packet);
+        });
+    }
+
+    /// <summary>
+    /// Writes each field by its type: byte, ushort, uint, ulong, float or an ascii string.
+    /// </summary>
+    public void Send(ushort opcode, params object[] fields)
+    {
+        var packet = new Legacy_Clientless.Network.SecurityApi.Packet(opcode);
+        foreach (var field in fields)
+        {
+            switch (field)
+            {
+                case byte value: packet.WriteByte(value); break;
+                case ushort value: packet.WriteUShort(value); break;
+                case uint value: packet.WriteUInt(value); break;
+                case ulong value: packet.WriteULong(value); break;
+                case float value: packet.WriteFloat(value); break;
+                case string value: packet.WriteAscii(value); break;
+            }
+        }
+        _security.Send(packet);
+    }
+
+    /// <summary>
+    /// Character data for unique id 5 in region 27272, with the given items' fields.
+    /// </summary>
+    public void SendCharacter(params object[] items) =>
+        Send(0x3013, [1907u, (byte)1, 0UL, 100u, 100u, (byte)45, .. items, 5u, (ushort)27272, 0f, 0f, 0f, "Me"]);
+
+    public void Dispose()
+    {
+        Client.Disconnect();
+        _listener.Stop();
+    }
+}

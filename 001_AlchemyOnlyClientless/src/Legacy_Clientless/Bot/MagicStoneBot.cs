@@ -15,10 +15,11 @@ namespace Legacy_Clientless.Bot
 
         /// <summary>
         /// The variance slot of a white stat group such as NATTR_PA, or 0xFF where the item has
-        /// no such stat.
+        /// no such stat; only equipment (TypeID2 1) has white stats.
         /// </summary>
         public static byte ResolveVarianceSlot(RefObjItem item, string group)
         {
+            if (item.TypeID2 != 1) return 0xFF;
             var code = group.StartsWith("NATTR_", StringComparison.OrdinalIgnoreCase) ? group[6..] : group;
             var slots = item.TypeID3 switch
             {
