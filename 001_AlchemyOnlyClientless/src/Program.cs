@@ -474,6 +474,10 @@ internal sealed class ClientlessRuntimeWorker
                 {
                     await Task.Delay(500 - (int)elapsed.TotalMilliseconds);
                 }
+                // Cleared before the state is read, so a change that arrives while this snapshot
+                // is built queues the next one, and one failed snapshot does not block all later
+                // ones.
+                Interlocked.Exchange(ref _snapshotQueued, 0);
                 EmitSnapshot();
             }
             catch (Exception ex)
@@ -481,11 +485,6 @@ internal sealed class ClientlessRuntimeWorker
                 // Errors while reading client state are logged rather than raised, because nothing
                 // awaits this task.
                 Emit("log", new { message = "Snapshot skipped: " + ex.Message });
-            }
-            finally
-            {
-                // Cleared in finally, so one failed snapshot does not block all later ones.
-                Interlocked.Exchange(ref _snapshotQueued, 0);
             }
         });
     }

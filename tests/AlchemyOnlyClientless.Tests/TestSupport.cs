@@ -105,6 +105,12 @@ internal sealed class Worker : IDisposable
         throw new TimeoutException($"No matching {type} event. Last events:\n" + string.Join("\n", Seen.TakeLast(15).Select(e => e.Type + " " + e.Payload)));
     }
 
+    /// <summary>
+    /// Like WaitFor, but an event already read counts too.
+    /// </summary>
+    public JsonElement Find(string type, Func<JsonElement, bool> match, int seconds = 20) =>
+        Seen.LastOrDefault(e => e.Type == type && match(e.Payload)) is { Type: not null } seen ? seen.Payload : WaitFor(type, match, seconds);
+
     public JsonElement WaitForLog(string text, int seconds = 20) =>
         WaitFor("log", payload => payload.GetProperty("message").GetString()!.Contains(text), seconds);
 
