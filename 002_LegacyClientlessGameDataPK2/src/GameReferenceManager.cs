@@ -46,7 +46,6 @@ namespace Legacy_Clientless.GameData
             {
                 var item = ReadCommon(new RefObjItem(), columns);
                 item.Rarity = byte.Parse(columns[15]);
-                item.AssocFileIcon = columns[54];
                 item.ItemClass = byte.Parse(columns[61]);
                 item.Desc1 = columns[119];
                 ItemData[item.ID] = item;

@@ -23,7 +23,6 @@ namespace Legacy_Clientless.GameData
     public class RefObjItem : RefObjCommon
     {
         public byte Rarity { get; set; }
-        public string AssocFileIcon { get; set; } = string.Empty;
         public byte ItemClass { get; set; }
         /// <summary>
         /// Three item classes share one degree: classes 1 to 3 are degree 1, 4 to 6 degree 2.

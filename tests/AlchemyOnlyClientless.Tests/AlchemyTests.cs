@@ -4,14 +4,6 @@ namespace AlchemyOnlyClientless.Tests;
 
 public class AlchemyTests
 {
-    private static Worker StartWithArchive(StandIn standIn)
-    {
-        var worker = new Worker();
-        worker.Send("start", standIn.StartPayload(p => p["mediaPk2Path"] = standIn.MediaPk2));
-        worker.WaitFor("status", s => s.GetProperty("loginStatus").GetString() == "in-game");
-        return worker;
-    }
-
     private static int Stat(JsonElement item, string list, string code) =>
         item.GetProperty("stats").GetProperty(list).EnumerateArray().First(s => s.GetProperty("code").GetString() == code).GetProperty("value").GetInt32();
 
@@ -22,7 +14,7 @@ public class AlchemyTests
     public void PlusGoalFusesStonesAndReachesItsTarget()
     {
         using var standIn = new StandIn();
-        using var worker = StartWithArchive(standIn);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("alchemyStart", new { goals = new[] { new { targetSlot = 13, mode = "plus", targetPlus = 3, useLuckyPowder = true, useLuckStone = true, useSteadyStone = true, useImmortalStone = true, delayMs = 50 } } });
 
         worker.WaitForLog("[AlchemyQueue] Queue finished.", 60);
@@ -38,7 +30,7 @@ public class AlchemyTests
     public void QueueStopsEachPlusGoalAtItsOwnLimitSkipsEmptySlotsAndStopsWithoutElixir()
     {
         using var standIn = new StandIn();
-        using var worker = StartWithArchive(standIn);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("alchemyStart", new
         {
             goals = new object[]
@@ -64,7 +56,7 @@ public class AlchemyTests
     {
         using var standIn = new StandIn();
         standIn.World.Rates.MagicStone = 0;
-        using var worker = StartWithArchive(standIn);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("alchemyStart", new { goals = new[] { new { targetSlot = 13, mode = "plus", targetPlus = 1, useLuckStone = true, delayMs = 50 } } });
 
         worker.WaitForLog("[AlchemyQueue] Queue finished.", 60);
@@ -76,7 +68,7 @@ public class AlchemyTests
     public void StatGoalsReachTheirTargetAndAGroupWithoutSlotIsRefused()
     {
         using var standIn = new StandIn();
-        using var worker = StartWithArchive(standIn);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("alchemyStart", new
         {
             goals = new object[]
@@ -97,7 +89,7 @@ public class AlchemyTests
     public void AlchemyStopEndsARunningQueue()
     {
         using var standIn = new StandIn();
-        using var worker = StartWithArchive(standIn);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("alchemyStart", new { goals = new[] { new { targetSlot = 13, mode = "white", statGroup = "NATTR_PA", targetPercent = 100, delayMs = 1000 } } });
         worker.WaitForLog("[Stats] Attempt #1");
 

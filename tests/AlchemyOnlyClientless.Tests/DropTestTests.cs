@@ -2,19 +2,11 @@ namespace AlchemyOnlyClientless.Tests;
 
 public class DropTestTests
 {
-    private static Worker StartInGame(StandIn standIn, bool withArchive)
-    {
-        var worker = new Worker();
-        worker.Send("start", standIn.StartPayload(p => p["mediaPk2Path"] = withArchive ? standIn.MediaPk2 : null));
-        worker.WaitFor("status", s => s.GetProperty("loginStatus").GetString() == "in-game");
-        return worker;
-    }
-
     [Fact]
     public void DropTestRecordsTheDropsOfEveryBatch()
     {
         using var standIn = new StandIn();
-        using var worker = StartInGame(standIn, true);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
         worker.Send("dropTestStart", new { mobRefObjId = 2000, mobName = "Mangnyang", totalSpawnCount = 120, batchSize = 50, delayMs = 200 });
 
         worker.WaitFor("dropTest", s => s.GetProperty("isRunning").GetBoolean() && s.GetProperty("totalDrops").GetInt32() > 0);
@@ -31,7 +23,7 @@ public class DropTestTests
     public void DropTestWithoutArchiveNamesDropsByIdStopsAndNeedsAMob()
     {
         using var standIn = new StandIn();
-        using var worker = StartInGame(standIn, false);
+        using var worker = standIn.StartInGame();
         worker.Send("dropTestStart", new { mobRefObjId = 0 });
         Assert.Equal("Droprate-Test Mob fehlt.", worker.WaitFor("error").GetProperty("message").GetString());
 

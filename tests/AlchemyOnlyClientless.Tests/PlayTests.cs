@@ -1,22 +1,12 @@
-using System.Text.Json;
-
 namespace AlchemyOnlyClientless.Tests;
 
 public class PlayTests
 {
-    private static Worker StartInGame(StandIn standIn, Action<Dictionary<string, object?>>? change = null)
-    {
-        var worker = new Worker();
-        worker.Send("start", standIn.StartPayload(change));
-        worker.WaitFor("status", s => s.GetProperty("loginStatus").GetString() == "in-game");
-        return worker;
-    }
-
     [Fact]
     public void MoveChangesPositionAndDespawnsTheMonstersLeftBehind()
     {
         using var standIn = new StandIn();
-        using var worker = StartInGame(standIn);
+        using var worker = standIn.StartInGame();
         worker.WaitFor("snapshot", s => s.GetProperty("nearby").GetArrayLength() == 3);
 
         worker.Send("move", new { regionId = 27273, x = 100, y = 100, z = 40 });
@@ -30,8 +20,8 @@ public class PlayTests
     public void ChatReachesItsReceiversAndRefusalsAreReported()
     {
         using var standIn = new StandIn();
-        using var vendor = StartInGame(standIn, p => { p["username"] = "trader"; p["password"] = "secret2"; p["secondaryPassword"] = null; p["characterName"] = "Vendor"; });
-        using var smith = StartInGame(standIn);
+        using var vendor = standIn.StartInGame(p => { p["username"] = "trader"; p["password"] = "secret2"; p["secondaryPassword"] = null; p["characterName"] = "Vendor"; });
+        using var smith = standIn.StartInGame();
 
         smith.Send("chat", new { type = "Private", message = "note to self", receiver = "Smith" });
         var own = smith.WaitFor("chat");
@@ -48,7 +38,7 @@ public class PlayTests
     public void StallCommandsAreAnsweredAndInvalidOnesSendNothing()
     {
         using var standIn = new StandIn();
-        using var worker = StartInGame(standIn);
+        using var worker = standIn.StartInGame();
         object[] commands =
         [
             new { action = "create", name = "Potions", welcomeMessage = "Welcome!" },

@@ -58,6 +58,17 @@ internal sealed class StandIn : IDisposable
         return payload;
     }
 
+    /// <summary>
+    /// A worker started with StartPayload(change) that has reached the game.
+    /// </summary>
+    public Worker StartInGame(Action<Dictionary<string, object?>>? change = null)
+    {
+        var worker = new Worker();
+        worker.Send("start", StartPayload(change));
+        worker.WaitFor("status", s => s.GetProperty("loginStatus").GetString() == "in-game");
+        return worker;
+    }
+
     public bool Printed(string text)
     {
         lock (Lines) return Lines.Any(line => line.Contains(text));

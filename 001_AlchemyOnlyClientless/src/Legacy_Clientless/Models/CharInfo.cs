@@ -26,8 +26,6 @@ namespace Legacy_Clientless.Models
     {
         private readonly Dictionary<byte, InventoryItem> _items = new();
 
-        public byte Size { get; set; }
-
         /// <summary>
         /// A copy of the items, ordered by slot.
         /// </summary>

@@ -485,7 +485,7 @@ namespace Legacy_Clientless.Network
             CharInfo.Gold = packet.ReadULong();
             CharInfo.HP = (int)packet.ReadUInt();
             CharInfo.MP = (int)packet.ReadUInt();
-            CharInfo.MainInventory.Size = packet.ReadByte();
+            packet.ReadByte();
             for (int i = 0, count = packet.ReadByte(); i < count; i++)
             {
                 CharInfo.MainInventory.SetItem(ReadItem(packet));
