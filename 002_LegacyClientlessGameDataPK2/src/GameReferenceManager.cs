@@ -105,8 +105,7 @@ namespace Legacy_Clientless.GameData
         {
             return ReadLines(pk2, indexFile)
                 .Select(line => line.Trim())
-                .SelectMany(table => ReadRows(pk2, table, lastColumn))
-                .ToList();
+                .SelectMany(table => ReadRows(pk2, table, lastColumn));
         }
 
         private static IEnumerable<string[]> ReadRows(Pk2Stream pk2, string file, int lastColumn)
