@@ -450,9 +450,9 @@ internal sealed class ClientlessRuntimeWorker
     {
         var client = _client;
         if (client is null) return;
+        _lastSnapshotAt = DateTime.UtcNow;
         var snapshot = CreateSnapshot(client);
         _readySnapshotSent = true;
-        _lastSnapshotAt = DateTime.UtcNow;
         Emit("snapshot", snapshot);
     }
 

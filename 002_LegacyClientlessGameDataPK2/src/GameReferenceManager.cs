@@ -34,11 +34,10 @@ namespace Legacy_Clientless.GameData
 
         /// <summary>
         /// Reads all tables from the archive and reports each step with a percentage. A missing
-        /// archive throws FileNotFoundException; a missing table leaves its dictionary empty.
+        /// table leaves its dictionary empty.
         /// </summary>
         public void Load(string mediaPk2Path, Action<string, int> progress)
         {
-            if (!File.Exists(mediaPk2Path)) throw new FileNotFoundException("Media.pk2 not found.", mediaPk2Path);
             progress("Opening " + Path.GetFileName(mediaPk2Path), 0);
             using var pk2 = new Pk2Stream(mediaPk2Path, "169841");
 

@@ -10,16 +10,6 @@ using System.Runtime.InteropServices;
 namespace Legacy_Clientless.GameData.PK2
 {
     [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
-    public struct Pk2Header
-    {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 30)] public string Name;
-        public uint Version;
-        public byte Encrypted;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)] public byte[] Verify;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 205)] public byte[] Reserved;
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
     public struct Pk2Entry
     {
         public byte Type;
@@ -51,12 +41,10 @@ namespace Legacy_Clientless.GameData.PK2
 
         private readonly FileStream _stream;
         private readonly Blowfish _blowfish = new();
-        private readonly bool _encrypted;
 
         public Pk2Stream(string path, string asciiKey)
         {
             _stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            _encrypted = _stream.Read<Pk2Header>().Encrypted != 0;
             _blowfish.Initialize(asciiKey, BaseKey);
         }
 
@@ -96,18 +84,15 @@ namespace Legacy_Clientless.GameData.PK2
         private Pk2Block ReadBlock(long position)
         {
             var buffer = ReadAt(position, Pk2Block.Size);
-            return ByteArrayHelpers.FromByteArray<Pk2Block>(_encrypted ? _blowfish.Decode(buffer) : buffer);
+            return ByteArrayHelpers.FromByteArray<Pk2Block>(_blowfish.Decode(buffer));
         }
 
         internal byte[] ReadAt(long position, int count)
         {
-            lock (_stream)
-            {
-                var buffer = new byte[count];
-                _stream.Position = position;
-                _stream.ReadExactly(buffer);
-                return buffer;
-            }
+            var buffer = new byte[count];
+            _stream.Position = position;
+            _stream.ReadExactly(buffer);
+            return buffer;
         }
 
         public void Dispose() => _stream.Dispose();

@@ -1,6 +1,7 @@
 /*
  * Stand-in tool, not the game's: packs a folder of plain files and the world's SV.T into a PK2
  * archive that Pk2Stream reads, with blocks encrypted under the archive key and file data plain.
+ * The 256-byte header and the entries' times stay zero, as Pk2Stream does not read them.
  */
 using System.Text;
 using Legacy_Clientless.GameData.PK2;
@@ -55,14 +56,6 @@ public static class Pk2Packer
         using var stream = new FileStream(outputPath, FileMode.Create, FileAccess.ReadWrite);
         var blowfish = new Blowfish();
         blowfish.Initialize("169841", Pk2Stream.BaseKey);
-        stream.Write(new Pk2Header
-        {
-            Name = "JoyMax File Manager!\n",
-            Version = 0x01000002,
-            Encrypted = 1,
-            Verify = blowfish.Encode(Encoding.ASCII.GetBytes("Joymax Pak File")),
-            Reserved = new byte[205]
-        });
         var end = Pk2Stream.RootBlock;
         WriteFolder(stream, blowfish, root, Pk2Stream.RootBlock, ref end);
     }
@@ -107,14 +100,10 @@ public static class Pk2Packer
 
     private static Pk2Entry CreateEntry(byte type, string name, long position, uint size)
     {
-        var now = DateTime.Now.ToFileTime();
         return new Pk2Entry
         {
             Type = type,
             Name = name,
-            AccessTime = now,
-            CreateTime = now,
-            ModifyTime = now,
             Position = position,
             Size = size,
             Padding = new byte[2]

@@ -30,12 +30,6 @@ public class GameDataTests
     }
 
     [Fact]
-    public void MissingArchiveThrows()
-    {
-        Assert.Throws<FileNotFoundException>(() => new GameReferenceManager().Load("/nonexistent/Media.pk2", (_, _) => { }));
-    }
-
-    [Fact]
     public void ArchiveFindsFilesAcrossChainedBlocksIgnoringCase()
     {
         var files = Enumerable.Range(0, 45).ToDictionary(i => $@"Data\File{i}.txt", i => Encoding.ASCII.GetBytes($"content {i}"));

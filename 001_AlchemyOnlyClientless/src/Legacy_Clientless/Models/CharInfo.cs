@@ -31,27 +31,42 @@ namespace Legacy_Clientless.Models
         /// </summary>
         public List<InventoryItem> GetAllItems()
         {
-            lock (_items) return _items.Values.OrderBy(item => item.Slot).ToList();
+            lock (_items)
+            {
+                return _items.Values.OrderBy(item => item.Slot).ToList();
+            }
         }
 
         public InventoryItem? GetItem(byte slot)
         {
-            lock (_items) return _items.GetValueOrDefault(slot);
+            lock (_items)
+            {
+                return _items.GetValueOrDefault(slot);
+            }
         }
 
         public void SetItem(InventoryItem item)
         {
-            lock (_items) _items[item.Slot] = item;
+            lock (_items)
+            {
+                _items[item.Slot] = item;
+            }
         }
 
         public void RemoveItem(byte slot)
         {
-            lock (_items) _items.Remove(slot);
+            lock (_items)
+            {
+                _items.Remove(slot);
+            }
         }
 
         public void Clear()
         {
-            lock (_items) _items.Clear();
+            lock (_items)
+            {
+                _items.Clear();
+            }
         }
     }
 

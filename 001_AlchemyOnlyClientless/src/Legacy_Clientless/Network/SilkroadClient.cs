@@ -92,7 +92,10 @@ namespace Legacy_Clientless.Network
         {
             _cts.Cancel();
             CloseConnection();
-            lock (_entities) _entities.Clear();
+            lock (_entities)
+            {
+                _entities.Clear();
+            }
             if (State == ClientState.Disconnected) return;
             SetState(ClientState.Disconnected);
             OnDisconnected?.Invoke();
@@ -100,7 +103,10 @@ namespace Legacy_Clientless.Network
 
         public List<SpawnedEntity> GetEntities()
         {
-            lock (_entities) return _entities.Values.ToList();
+            lock (_entities)
+            {
+                return _entities.Values.ToList();
+            }
         }
 
         public void SendMove(ushort regionId, short x, short y, short z)
@@ -192,14 +198,7 @@ namespace Legacy_Clientless.Network
                     if (!agent) SetState(ClientState.GatewayConnected);
                     while (_tcp == tcp && await security.ReceiveAsync(ct) is { } packet)
                     {
-                        try
-                        {
-                            Handle(packet);
-                        }
-                        catch (Exception ex) when (ex is EndOfStreamException or InvalidOperationException or IOException)
-                        {
-                            Log($"Packet 0x{packet.Opcode:X4} could not be handled: {ex.Message}");
-                        }
+                        Handle(packet);
                     }
                     if (_tcp == tcp) Log((agent ? "Agent" : "Gateway") + " closed the connection.");
                 }
@@ -238,7 +237,10 @@ namespace Legacy_Clientless.Network
                 case 0xB001: HandleCharacterSelect(packet); break;
                 case 0x34A5:
                     CharInfo.MainInventory.Clear();
-                    lock (_entities) _entities.Clear();
+                    lock (_entities)
+                    {
+                        _entities.Clear();
+                    }
                     break;
                 case 0x3013: HandleCharacterData(packet); break;
                 case 0x303D:
@@ -257,7 +259,10 @@ namespace Legacy_Clientless.Network
                     break;
                 case 0x3016:
                     var uniqueId = packet.ReadUInt();
-                    lock (_entities) _entities.Remove(uniqueId);
+                    lock (_entities)
+                    {
+                        _entities.Remove(uniqueId);
+                    }
                     OnEntityDespawned?.Invoke(uniqueId);
                     break;
                 case 0x3017:
@@ -453,7 +458,8 @@ namespace Legacy_Clientless.Network
             packet.ReadByte();
             packet.ReadByte();
             var characters = new List<CharacterListEntry>();
-            for (int i = 0, count = packet.ReadByte(); i < count; i++)
+            var count = packet.ReadByte();
+            for (var i = 0; i < count; i++)
             {
                 characters.Add(new CharacterListEntry { RefObjId = packet.ReadUInt(), Name = packet.ReadAscii(), Level = packet.ReadByte() });
             }
@@ -486,7 +492,8 @@ namespace Legacy_Clientless.Network
             CharInfo.HP = (int)packet.ReadUInt();
             CharInfo.MP = (int)packet.ReadUInt();
             packet.ReadByte();
-            for (int i = 0, count = packet.ReadByte(); i < count; i++)
+            var count = packet.ReadByte();
+            for (var i = 0; i < count; i++)
             {
                 CharInfo.MainInventory.SetItem(ReadItem(packet));
             }
@@ -517,11 +524,13 @@ namespace Legacy_Clientless.Network
                 item.OptLevel = packet.ReadByte();
                 item.Variance = packet.ReadULong();
                 item.Durability = packet.ReadUInt();
-                for (int i = 0, count = packet.ReadByte(); i < count; i++)
+                var optionCount = packet.ReadByte();
+                for (var i = 0; i < optionCount; i++)
                 {
                     item.MagicOptions.Add(new ItemMagicOption { Id = packet.ReadUInt(), Value = packet.ReadUInt() });
                 }
-                for (int i = 0, count = packet.ReadByte(); i < count; i++)
+                var bindingCount = packet.ReadByte();
+                for (var i = 0; i < bindingCount; i++)
                 {
                     item.BindingOptions.Add(new ItemBindingOption { BindType = packet.ReadByte(), Slot = packet.ReadByte(), Id = packet.ReadUInt(), Value = packet.ReadUInt() });
                 }
@@ -554,7 +563,10 @@ namespace Legacy_Clientless.Network
             entity.Position = new EntityPosition { RegionId = packet.ReadUShort(), X = packet.ReadFloat(), Y = packet.ReadFloat(), Z = packet.ReadFloat() };
             entity.Record = GameData?.GetRefObj(entity.RefObjId);
             entity.Name = entity.Record?.Name;
-            lock (_entities) _entities[entity.UniqueId] = entity;
+            lock (_entities)
+            {
+                _entities[entity.UniqueId] = entity;
+            }
             if (entity.Type == EntityType.Drop && DropTestActive) OnDropTestItemSpawned?.Invoke(entity);
             return entity;
         }
@@ -572,7 +584,10 @@ namespace Legacy_Clientless.Network
                     continue;
                 }
                 var uniqueId = packet.ReadUInt();
-                lock (_entities) _entities.Remove(uniqueId);
+                lock (_entities)
+                {
+                    _entities.Remove(uniqueId);
+                }
             }
         }
 
@@ -624,7 +639,8 @@ namespace Legacy_Clientless.Network
             var inventory = CharInfo.MainInventory;
             if (destroyed) inventory.RemoveItem(slot);
             else inventory.SetItem(ReadItem(packet));
-            for (int i = 0, count = packet.ReadByte(); i < count; i++)
+            var count = packet.ReadByte();
+            for (var i = 0; i < count; i++)
             {
                 var stackSlot = packet.ReadByte();
                 var amount = packet.ReadUShort();

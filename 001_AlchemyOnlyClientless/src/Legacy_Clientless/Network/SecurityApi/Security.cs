@@ -42,7 +42,10 @@ namespace Legacy_Clientless.Network.SecurityApi
             BitConverter.TryWriteBytes(frame.AsSpan(0), (ushort)payload.Length);
             BitConverter.TryWriteBytes(frame.AsSpan(2), packet.Opcode);
             payload.CopyTo(frame, 6);
-            lock (_sendLock) _stream.Write(frame);
+            lock (_sendLock)
+            {
+                _stream.Write(frame);
+            }
             Trace?.Invoke($"[Send] 0x{packet.Opcode:X4} ({payload.Length} bytes)");
         }
 
