@@ -259,10 +259,7 @@ namespace Legacy_Clientless.Network
                     break;
                 case 0x3016:
                     var uniqueId = packet.ReadUInt();
-                    lock (_entities)
-                    {
-                        _entities.Remove(uniqueId);
-                    }
+                    RemoveEntity(uniqueId);
                     OnEntityDespawned?.Invoke(uniqueId);
                     break;
                 case 0x3017:
@@ -583,11 +580,15 @@ namespace Legacy_Clientless.Network
                     AddEntity(packet);
                     continue;
                 }
-                var uniqueId = packet.ReadUInt();
-                lock (_entities)
-                {
-                    _entities.Remove(uniqueId);
-                }
+                RemoveEntity(packet.ReadUInt());
+            }
+        }
+
+        private void RemoveEntity(uint uniqueId)
+        {
+            lock (_entities)
+            {
+                _entities.Remove(uniqueId);
             }
         }
 
