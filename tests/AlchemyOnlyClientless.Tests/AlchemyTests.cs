@@ -1,4 +1,5 @@
 using System.Text.Json;
+using GameServer;
 
 namespace AlchemyOnlyClientless.Tests;
 
@@ -62,6 +63,19 @@ public class AlchemyTests
         worker.WaitForLog("[AlchemyQueue] Queue finished.", 60);
         Assert.True(worker.Logged("[Alchemy] Luck Stone fuse was rejected by the server"));
         Assert.True(worker.Logged("[Alchemy] Target reached: +1."));
+    }
+
+    [Fact]
+    public void AstralStoneIsRaisedWhileBelowTheImmortalValue()
+    {
+        using var standIn = new StandIn();
+        // The sword holds immortal 2 and astral 1 of the two allowed.
+        standIn.World.Accounts[0].Characters[0].Inventory[0].Options.AddRange([new WorldOption { Id = 4, Value = 2 }, new WorldOption { Id = 5, Value = 1 }]);
+        using var worker = standIn.StartInGame(p => p["mediaPk2Path"] = standIn.MediaPk2);
+        worker.Send("alchemyStart", new { goals = new[] { new { targetSlot = 13, mode = "plus", targetPlus = 1, useAstralStone = true, delayMs = 50 } } });
+
+        worker.WaitForLog("[AlchemyQueue] Queue finished.", 60);
+        Assert.True(worker.Logged("[Alchemy] Fusing Astral Stone: stone slot 21 -> item slot 13"));
     }
 
     [Fact]

@@ -189,9 +189,10 @@ namespace AlchemyOnly_Clientless
                 _skipBlueStoneGroups.Add(group);
                 return true;
             }
-            // Any value of one or more counts as present; a maxed value is remembered in the skip
-            // set, while a partial value is only logged and checked again on the next attempt.
-            if (currentGate.Value >= 1)
+            // Any value of one or more counts as present, except astral, which EnsureAstralStone
+            // raises up to the immortal value; a maxed value is remembered in the skip set, while
+            // a partial value is only logged and checked again on the next attempt.
+            if (currentGate.Value >= 1 && (group != "MATTR_ASTRAL" || currentGate.Value >= currentGate.MaxValue))
             {
                 if (currentGate.Value >= currentGate.MaxValue) { _skipBlueStoneGroups.Add(group); Log($"Skipping {name}: already maxed ({currentGate.Value}/{currentGate.MaxValue})."); }
                 else Log($"Skipping {name}: already present ({currentGate.Value}/{currentGate.MaxValue}).");
