@@ -1213,8 +1213,9 @@ internal sealed class ClientlessRuntimeWorker
 
         StopAlchemyQueue("Alchemy Queue replaced.");
         _alchemyQueueCts = new CancellationTokenSource();
+        var token = _alchemyQueueCts.Token;
         Emit("log", new { message = $"[AlchemyQueue] Starting {request.Goals.Count} goal(s)." });
-        _ = Task.Run(() => RunAlchemyQueueAsync(request.Goals, _alchemyQueueCts.Token));
+        _ = Task.Run(() => RunAlchemyQueueAsync(request.Goals, token));
     }
 
     /// <summary>

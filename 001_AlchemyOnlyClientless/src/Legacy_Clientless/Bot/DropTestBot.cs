@@ -104,6 +104,9 @@ namespace Legacy_Clientless.Bot
                 return;
             }
 
+            // A stopped run's finally block may still be pending; waiting for it keeps it from
+            // switching off the mode and handler of this run.
+            _botTask?.Wait();
             _client = client;
             _cts = new CancellationTokenSource();
             // Counters are reset here but _drops is not, so drops add up across runs until
