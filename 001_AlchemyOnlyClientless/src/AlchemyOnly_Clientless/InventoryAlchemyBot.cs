@@ -74,7 +74,8 @@ namespace AlchemyOnly_Clientless
             // missed.
             _client.OnAlchemyResult += HandleResult;
             Notify();
-            _ = Task.Run(() => Loop(config, _cts.Token));
+            var token = _cts.Token;
+            _ = Task.Run(() => Loop(config, token));
         }
 
         /// <summary>

@@ -51,7 +51,8 @@ namespace AlchemyOnly_Clientless
             Status = "Running";
             _client.OnAlchemyResult += HandleResult;
             Notify();
-            _ = Task.Run(() => Loop(config, _cts.Token));
+            var token = _cts.Token;
+            _ = Task.Run(() => Loop(config, token));
         }
 
         public void Stop(string reason = "Stopped")
