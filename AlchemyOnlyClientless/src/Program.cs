@@ -331,9 +331,9 @@ internal sealed class ClientlessRuntimeWorker
         using var reader = new BinaryReader(new MemoryStream(data));
         var length = reader.ReadInt32();
         var encrypted = reader.ReadBytes(length);
-        var blow = new Blowfish();
-        blow.Initialize(Encoding.ASCII.GetBytes("SILKROADVERSION"), 0, 8);
-        var decrypted = blow.Decode(encrypted);
+        var blowfish = new Blowfish();
+        blowfish.Initialize(Encoding.ASCII.GetBytes("SILKROADVERSION"), 0, 8);
+        var decrypted = blowfish.Decode(encrypted);
         return int.Parse(Encoding.ASCII.GetString(decrypted, 0, 4));
     }
 
@@ -572,9 +572,9 @@ internal sealed class ClientlessRuntimeWorker
     }
 
     /// <summary>
-    /// Maps one inventory item, adding reference data when it is available. materialGroup and
-    /// materialSlot split the slot into 32-wide pages starting at slot 13. Slot 13 gives group 1,
-    /// slot 0; slot 45 gives group 2, slot 0; slot 140 gives group 4, slot 31.
+    /// Maps one inventory item, adding reference data when it is available. page and pageSlot
+    /// split the slot into 32-wide pages starting at slot 13. Slot 13 gives page 1, slot 0; slot 45
+    /// gives page 2, slot 0; slot 140 gives page 4, slot 31.
     /// </summary>
     private RuntimeInventoryItem MapInventoryItem(InventoryItem item)
     {
@@ -583,8 +583,8 @@ internal sealed class ClientlessRuntimeWorker
         var degree = refItem?.Degree;
         // Both rarity 0 and an unknown item yield null, which is then omitted from the JSON.
         var rarity = refItem is not null && refItem.Rarity != 0 ? refItem.Rarity.ToString() : null;
-        var materialGroup = (item.Slot - 13) / 32 + 1;
-        var materialSlot = (item.Slot - 13) % 32;
+        var page = (item.Slot - 13) / 32 + 1;
+        var pageSlot = (item.Slot - 13) % 32;
 
         var whiteStats = new List<RuntimeStat>();
         // Stats need both a live client and a reference item, so without archive data both stat
@@ -627,8 +627,8 @@ internal sealed class ClientlessRuntimeWorker
         // out of the JSON for other items. Variance is formatted as hex, so 255 becomes "0xFF".
         return new RuntimeInventoryItem(
             item.Slot,
-            materialGroup,
-            materialSlot,
+            page,
+            pageSlot,
             item.ItemId,
             item.CodeName,
             string.IsNullOrWhiteSpace(item.DisplayName) ? item.CodeName : item.DisplayName,
@@ -779,7 +779,7 @@ internal sealed class ClientlessRuntimeWorker
             }
 
             var columns = line.Split('\t');
-            if (columns.Length <= 4 || !byte.TryParse(columns[0], out var countryId) || countryId == 0)
+            if (columns.Length <= 4 || !byte.TryParse(columns[0], out var service) || service == 0)
             {
                 continue;
             }
@@ -854,7 +854,7 @@ internal sealed class ClientlessRuntimeWorker
                 continue;
             }
 
-            if (!byte.TryParse(columns[0], out var countryId) || countryId == 0)
+            if (!byte.TryParse(columns[0], out var service) || service == 0)
             {
                 continue;
             }
@@ -1002,10 +1002,10 @@ internal sealed class ClientlessRuntimeWorker
     /// </summary>
     private void SendStallRegisterItem(StallCommand request)
     {
-        var stallSlot = ClampByte(request.StallSlot, 0, 9, "Stallslot");
-        var inventorySlot = ClampByte(request.InventorySlot, 0, 0xFF, "Inventarslot");
-        var quantity = ClampUShort(request.Quantity, 1, 30000, "Menge");
-        var price = ClampULong(request.Price, "Preis");
+        var stallSlot = ValidateByte(request.StallSlot, 0, 9, "Stallslot");
+        var inventorySlot = ValidateByte(request.InventorySlot, 0, 0xFF, "Inventarslot");
+        var quantity = ValidateUShort(request.Quantity, 1, 30000, "Menge");
+        var price = ValidateULong(request.Price, "Preis");
 
         var packet = CreatePacket(0x70BA);
         PacketCall(packet, "WriteByte", (byte)2);
@@ -1023,7 +1023,7 @@ internal sealed class ClientlessRuntimeWorker
     /// </summary>
     private void SendStallRemoveItem(int? stallSlotValue)
     {
-        var stallSlot = ClampByte(stallSlotValue, 0, 9, "Stallslot");
+        var stallSlot = ValidateByte(stallSlotValue, 0, 9, "Stallslot");
         var packet = CreatePacket(0x70BA);
         PacketCall(packet, "WriteByte", (byte)3);
         PacketCall(packet, "WriteByte", stallSlot);
@@ -1037,8 +1037,8 @@ internal sealed class ClientlessRuntimeWorker
     /// </summary>
     private void SendStallChangePrice(StallCommand request)
     {
-        var stallSlot = ClampByte(request.StallSlot, 0, 9, "Stallslot");
-        var price = ClampULong(request.Price, "Preis");
+        var stallSlot = ValidateByte(request.StallSlot, 0, 9, "Stallslot");
+        var price = ValidateULong(request.Price, "Preis");
         var packet = CreatePacket(0x70BA);
         PacketCall(packet, "WriteByte", (byte)1);
         PacketCall(packet, "WriteByte", stallSlot);
@@ -1155,10 +1155,10 @@ internal sealed class ClientlessRuntimeWorker
     }
 
     /// <summary>
-    /// Validates rather than clamps: a missing value or one outside min..max throws, so stall slot
-    /// 10 with a maximum of 9 is rejected.
+    /// A missing value or one outside min..max throws, so stall slot 10 with a maximum of 9 is
+    /// rejected.
     /// </summary>
-    private static byte ClampByte(int? value, int min, int max, string label)
+    private static byte ValidateByte(int? value, int min, int max, string label)
     {
         if (!value.HasValue || value.Value < min || value.Value > max)
         {
@@ -1167,7 +1167,7 @@ internal sealed class ClientlessRuntimeWorker
         return (byte)value.Value;
     }
 
-    private static ushort ClampUShort(int? value, int min, int max, string label)
+    private static ushort ValidateUShort(int? value, int min, int max, string label)
     {
         if (!value.HasValue || value.Value < min || value.Value > max)
         {
@@ -1179,7 +1179,7 @@ internal sealed class ClientlessRuntimeWorker
     /// <summary>
     /// Accepts only whole, non-negative amounts up to ulong.MaxValue; 12.5, -1 and null all throw.
     /// </summary>
-    private static ulong ClampULong(decimal? value, string label)
+    private static ulong ValidateULong(decimal? value, string label)
     {
         if (!value.HasValue || value.Value < 0 || value.Value > ulong.MaxValue || value.Value != decimal.Truncate(value.Value))
         {
