@@ -28,26 +28,26 @@ namespace Legacy_Clientless.GameData.PK2
         #pragma warning disable 618
             // The byte array must be at least Marshal.SizeOf(T) bytes, since that many are read
             // from its start.
-            T stuff = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+            T structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
         #pragma warning restore 618
             // The handle is freed only when the marshal call succeeds; an exception leaves the
             // array pinned.
             handle.Free();
-            return stuff;
+            return structure;
         }
 
         public static byte[] ToByteArray<T>(T value)
         {
             var objSize = Marshal.SizeOf(typeof(T));
-            byte[] temp = new byte[objSize];
-            GCHandle handle = GCHandle.Alloc(temp, GCHandleType.Pinned);
+            byte[] buffer = new byte[objSize];
+            GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
         #pragma warning disable 618
             // Passing false skips releasing old contents, which is correct because the buffer is
             // freshly zeroed.
             Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
         #pragma warning restore 618
             handle.Free();
-            return temp;
+            return buffer;
         }
     }
 }

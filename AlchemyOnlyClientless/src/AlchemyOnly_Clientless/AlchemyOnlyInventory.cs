@@ -16,7 +16,7 @@ namespace AlchemyOnly_Clientless;
 
 internal static class AlchemyOnlyInventory
 {
-    public static AlchemyItemCategory GetCategory(Legacy_Clientless.Models.InventoryItem item)
+    public static AlchemyItemCategory GetCategory(InventoryItem item)
     {
         // Any TypeID3 other than 4, 5 or 6 is treated as Protector.
         return item.TypeID3 switch
@@ -28,7 +28,7 @@ internal static class AlchemyOnlyInventory
         };
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindElixir(SilkroadClient client, Legacy_Clientless.Models.InventoryItem target)
+    public static InventoryItem? FindElixir(SilkroadClient client, InventoryItem target)
     {
         var category = GetCategory(target);
 
@@ -64,7 +64,7 @@ internal static class AlchemyOnlyInventory
         };
     }
 
-    private static bool LooksLikeElixir(Legacy_Clientless.Models.InventoryItem item)
+    private static bool LooksLikeElixir(InventoryItem item)
     {
         // Items that cannot stack or have an amount of zero are never treated as elixirs.
         if (!item.IsStackable || item.Amount == 0)
@@ -76,7 +76,7 @@ internal static class AlchemyOnlyInventory
         return upper.Contains("ELIXIR") || upper.Contains("REINFORCE_RECIPE") || upper.Contains("ENHANCER");
     }
 
-    private static AlchemyItemCategory? GetElixirCategory(Legacy_Clientless.Models.InventoryItem item)
+    private static AlchemyItemCategory? GetElixirCategory(InventoryItem item)
     {
         var upper = (item.CodeName + " " + item.DisplayName).ToUpperInvariant();
 
@@ -99,39 +99,39 @@ internal static class AlchemyOnlyInventory
         return null;
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindLuckyPowder(SilkroadClient client)
+    public static InventoryItem? FindLuckyPowder(SilkroadClient client)
     {
         // PROB_UP_A is matched as a substring of the code name, and the first stackable, non-empty
         // hit is returned in inventory order, not by slot.
         return FindByCode(client, "PROB_UP_A");
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindLuckyMagicPowder(SilkroadClient client)
+    public static InventoryItem? FindLuckyMagicPowder(SilkroadClient client)
     {
         return FindByCode(client, "PROB_UP_B");
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindLuckStone(SilkroadClient client, int degree)
+    public static InventoryItem? FindLuckStone(SilkroadClient client, int degree)
     {
         return FindMagicStone(client, "MATTR_LUCK", degree);
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindSteadyStone(SilkroadClient client, int degree)
+    public static InventoryItem? FindSteadyStone(SilkroadClient client, int degree)
     {
         return FindMagicStone(client, "MATTR_SOLID", degree);
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindImmortalStone(SilkroadClient client, int degree)
+    public static InventoryItem? FindImmortalStone(SilkroadClient client, int degree)
     {
         return FindMagicStone(client, "MATTR_ATHANASIA", degree);
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindAstralStone(SilkroadClient client, int degree)
+    public static InventoryItem? FindAstralStone(SilkroadClient client, int degree)
     {
         return FindMagicStone(client, "MATTR_ASTRAL", degree);
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindAttributeStone(SilkroadClient client, string group, int degree)
+    public static InventoryItem? FindAttributeStone(SilkroadClient client, string group, int degree)
     {
         // Sorting by Slot makes the result the lowest-numbered slot when several stacks qualify.
         return client.CharInfo.MainInventory.GetAllItems()
@@ -140,7 +140,7 @@ internal static class AlchemyOnlyInventory
             .FirstOrDefault();
     }
 
-    public static bool IsAttributeStoneForGroup(SilkroadClient client, Legacy_Clientless.Models.InventoryItem item, string group, int degree)
+    public static bool IsAttributeStoneForGroup(SilkroadClient client, InventoryItem item, string group, int degree)
     {
         if (!item.IsStackable || item.Amount == 0)
             return false;
@@ -158,7 +158,7 @@ internal static class AlchemyOnlyInventory
                string.Equals(refItem.Desc1, group, StringComparison.OrdinalIgnoreCase);
     }
 
-    public static Legacy_Clientless.Models.InventoryItem? FindMagicStone(SilkroadClient client, string group, int degree)
+    public static InventoryItem? FindMagicStone(SilkroadClient client, string group, int degree)
     {
         return client.CharInfo.MainInventory.GetAllItems()
             .Where(item => IsMagicStoneForGroup(client, item, group, degree))
@@ -166,7 +166,7 @@ internal static class AlchemyOnlyInventory
             .FirstOrDefault();
     }
 
-    public static bool IsMagicStoneForGroup(SilkroadClient client, Legacy_Clientless.Models.InventoryItem item, string group, int degree)
+    public static bool IsMagicStoneForGroup(SilkroadClient client, InventoryItem item, string group, int degree)
     {
         if (!item.IsStackable || item.Amount == 0)
             return false;
@@ -181,7 +181,7 @@ internal static class AlchemyOnlyInventory
                string.Equals(refItem.Desc1, group, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static Legacy_Clientless.Models.InventoryItem? FindByCode(SilkroadClient client, string include, string? exclude = null)
+    private static InventoryItem? FindByCode(SilkroadClient client, string include, string? exclude = null)
     {
         // Without an exclude value, only the include substring is checked.
         return client.CharInfo.MainInventory.GetAllItems().FirstOrDefault(item =>

@@ -81,7 +81,7 @@ namespace AlchemyOnly_Clientless
         /// For example, 20 of 31 is about 64.5 percent and rounds to 65; a zero max gives 0 instead
         /// of dividing.
         /// </summary>
-        public static int ToPercent(uint value, uint max) => max == 0 ? 0 : (int)Math.Round((double)value * 100.0 / max);
+        public static int ToPercent(uint value, uint max) => max == 0 ? 0 : (int)Math.Round(value * 100.0 / max);
 
         public static string FormatStatLabel(string code)
         {

@@ -78,8 +78,8 @@ namespace AlchemyOnly_Clientless
                     var current = GetCurrent(item, config);
                     var target = GetTarget(item, config);
                     var max = GetMax(item, config);
-                    int currentPct = max > 0 ? (int)System.Math.Round(current * 100.0 / max) : 0;
-                    int targetPct = max > 0 ? (int)System.Math.Round(target * 100.0 / max) : 0;
+                    int currentPct = max > 0 ? (int)Math.Round(current * 100.0 / max) : 0;
+                    int targetPct = max > 0 ? (int)Math.Round(target * 100.0 / max) : 0;
                     // The percentages above guard against a zero cap themselves, so this check can
                     // come after them.
                     if (max == 0) { Stop($"Stat {config.Group} is not applicable."); break; }
@@ -127,7 +127,7 @@ namespace AlchemyOnly_Clientless
         public uint GetTarget(InventoryItem item, StoneRunConfig config)
         {
             var max = GetMax(item, config);
-            return (uint)System.Math.Round(max * System.Math.Clamp(config.TargetPercent, 0, 100) / 100.0);
+            return (uint)Math.Round(max * Math.Clamp(config.TargetPercent, 0, 100) / 100.0);
         }
         public uint GetMax(InventoryItem item, StoneRunConfig config) => AlchemyStatResolver.Read(_client, item, config)?.MaxValue ?? 0;
 
